@@ -39,7 +39,7 @@ namespace update
             uint nSize,
             string lpFileName);
 
-        [DllImport("KERNEL32.DLL")]
+        [DllImport("KERNEL32.DLL", CharSet = CharSet.Unicode)]
         private static extern uint WritePrivateProfileSection(
             string lpApplicationName,
             string lpEntryString,
