@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.Windows;
 using Autodesk.AutoCAD.Ribbon;
-using Autodesk.AutoCAD.Colors;
+using Exception = System.Exception;
 
 namespace GarveZo
 {
