@@ -24,8 +24,8 @@ static char *convert(const char *to, const char *from, const char *in, size_t le
         free(out);
         out = NULL;
     }
+    else if (out_len) *out_len = dst - out;
     if (cd != (iconv_t)-1) iconv_close(cd);
-    if (out_len) *out_len = dst - out;
     return out;
 }
 
