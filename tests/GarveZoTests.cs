@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.Ribbon;
@@ -78,6 +79,31 @@ public class GarveZoTests
         ribbon.Load();
         ReLoadWithSystems("GALNOTRO_K", "GalnotroViewer");
         Assert.Equal("ID_Tab_adprod ID_Tab_galnotro_k ID_Tab_galnotroviewer", Tabs());
+    }
+
+    // A data folder ending in _K is report mode K, which drops ID_Tab_adprod; run in the host, as the folder is read once.
+    [Fact]
+    public void ReLoadInReportModeKRemovesTargetTab()
+    {
+        string dir = UserDataDir + "_K";
+        Directory.CreateDirectory(dir);
+        File.WriteAllLines(Path.Combine(dir, "system.dat"), new[] { "GALNOTRO_K" });
+        var start = new ProcessStartInfo("mono", "acad.exe ribbon.txt GarveZo.dll")
+        {
+            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using (Process host = Process.Start(start))
+        {
+            host.StandardInput.WriteLine("SETVAR USERS5 " + dir);
+            host.StandardInput.WriteLine("ReLoadGalnotroRibbonTab");
+            host.StandardInput.Close();
+            // The ribbon is printed after each line: the four tabs of the layout, then what ReLoad leaves.
+            string[] lines = host.StandardOutput.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { "ID_Tab_galnotro_k (shown):" }, lines.Skip(4));
+        }
     }
 
     [Fact]

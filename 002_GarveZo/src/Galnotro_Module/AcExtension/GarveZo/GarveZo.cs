@@ -227,6 +227,7 @@ namespace GarveZo
 
                 foreach (RibbonTab ribbonTab1 in ribbonControl.Tabs)
                 {
+                    if (ribbonTab1.Id.Equals(targetTab)) keepTabs.Add(ribbonTab1);
                     if (!ribbonTab1.Id.StartsWith(hideTabPrefix)) continue;
 
                     bool found = false;
