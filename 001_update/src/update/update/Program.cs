@@ -15,7 +15,7 @@ namespace update
         public static List<UpdateInfo> UpdateInfos = new List<UpdateInfo>();
         #endregion
 
-        #region Fugction API
+        #region Function API
         [DllImport("KERNEL32.DLL")]
         private static extern uint GetPrivateProfileString(
             string lpApplicationName,
@@ -63,21 +63,21 @@ namespace update
             List<UpdateFile> files = new List<UpdateFile>();
             UpdateFile file;
             UpdateInfo info;
-            var infoList = new string[100][];
-            var fileList = new string[10][];
+            var fileList = new string[100][];
+            var infoList = new string[10][];
 
-            infoList.Initialize();
             fileList.Initialize();
+            infoList.Initialize();
 
             // アップデートファイルから情報取得
-            GetData(infoList, fileList);
+            GetData(fileList, infoList);
 
             // ファイル情報を構造体に格納
-            foreach (string[] files1 in fileList)
+            foreach (string[] appInfo in infoList)
             {
-                if (files1 == null) break;
+                if (appInfo == null) break;
 
-                foreach (string[] data in infoList)
+                foreach (string[] data in fileList)
                 {
                     if (data == null) break;
 
@@ -89,7 +89,7 @@ namespace update
                 files.CopyTo(fList);
                 files.Clear();
 
-                info = new UpdateInfo(files1, fList);
+                info = new UpdateInfo(appInfo, fList);
                 UpdateInfos.Add(info);
             }
 
@@ -336,15 +336,13 @@ namespace update
                 // for GalnotroViewer
                 if (file.doCopyOrDel == (int)UpdateFile.doKind.IniVerChg)
                 {
-                    StringBuilder retVal = new StringBuilder(256);
                     GetPrivateProfileStringByValueString(file, items);
 
                     var setValue = "";
 
-                    foreach (var item in items)
+                    foreach (var line in items)
                     {
                         var isTarget = false;
-                        var line = item;
                         if (line.Contains("_Ver.") && line.Contains("_S/N:"))
                         {
                             isTarget = line.Contains(file.searchValue);
