@@ -184,13 +184,13 @@ namespace GarveZo
                 if (usersValue.Equals("")) return;
         
                 string[] systems = usersValue.Split(' ');
-                RibbonTab ribbonTab1;
+                RibbonTab ribbonTab;
 
                 foreach (string system in systems)
                 {
                     id = tabPrefix + system.ToLower();
-                    ribbonTab1 = ribbonControl.FindTab(id);
-                    if (ribbonTab1 == null)
+                    ribbonTab = ribbonControl.FindTab(id);
+                    if (ribbonTab == null)
                     {
                         Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable
                         ("WSCURRENT", (string)Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("WSCURRENT"));
@@ -225,41 +225,41 @@ namespace GarveZo
 
                 RibbonControl ribbonControl = RibbonServices.RibbonPaletteSet.RibbonControl;
 
-                foreach (RibbonTab ribbonTab1 in ribbonControl.Tabs)
+                foreach (RibbonTab ribbonTab in ribbonControl.Tabs)
                 {
-                    if (ribbonTab1.Id.Equals(targetTab)) keepTabs.Add(ribbonTab1);
-                    if (!ribbonTab1.Id.StartsWith(hideTabPrefix)) continue;
+                    if (ribbonTab.Id.Equals(targetTab)) keepTabs.Add(ribbonTab);
+                    if (!ribbonTab.Id.StartsWith(hideTabPrefix)) continue;
 
                     bool found = false;
-                    foreach (string techgrp in systems)
+                    foreach (string system in systems)
                     {
-                        string tabId = tabPrefix + techgrp.ToLower();
+                        string tabId = tabPrefix + system.ToLower();
 
-                        if (ribbonTab1.Id.Equals(tabId, StringComparison.CurrentCultureIgnoreCase))
+                        if (ribbonTab.Id.Equals(tabId, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            keepTabs.Add(ribbonTab1);
+                            keepTabs.Add(ribbonTab);
                             found = true;
                             break;
                         }
                     }
-                    if (!found) removeTabs.Add(ribbonTab1);
+                    if (!found) removeTabs.Add(ribbonTab);
                 }
 
-                foreach (RibbonTab ribbonTab2 in keepTabs)
+                foreach (RibbonTab ribbonTab in keepTabs)
                 {
-                    if (systemReport.Equals("K") && ribbonTab2.Id.Equals(targetTab))
+                    if (systemReport.Equals("K") && ribbonTab.Id.Equals(targetTab))
                     {
-                        ribbonControl.Tabs.Remove(ribbonTab2);
+                        ribbonControl.Tabs.Remove(ribbonTab);
                     }
                     else
                     {
-                        ribbonTab2.IsVisible = true;
+                        ribbonTab.IsVisible = true;
                     }
                 }
 
-                foreach (RibbonTab ribbonTab2 in removeTabs)
+                foreach (RibbonTab ribbonTab in removeTabs)
                 {
-                    ribbonControl.Tabs.Remove(ribbonTab2);
+                    ribbonControl.Tabs.Remove(ribbonTab);
                 }
 
                 systems.Clear();
@@ -321,13 +321,13 @@ namespace GarveZo
 
             try
             {
-                string mack = (string)Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("MODEMACRO");
+                string modeMacro = (string)Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("MODEMACRO");
 
-                if (mack.IndexOf("ON", StringComparison.CurrentCultureIgnoreCase) >= 0)
+                if (modeMacro.IndexOf("ON", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     i = (int)ObjMode.GALNOTRO;
                 }
-                else if (mack.IndexOf("OFF", StringComparison.CurrentCultureIgnoreCase) >= 0)
+                else if (modeMacro.IndexOf("OFF", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     i = (int)ObjMode.AUTOCAD;
                 }
